@@ -265,7 +265,7 @@ namespace ClientCertChk
             foreach (string str in arrChar)
             {
                 if (!String.IsNullOrEmpty(str))
-                    retVal.Replace(str, "");
+                    retVal = retVal.Replace(str, "");
             }
             return retVal;
 
