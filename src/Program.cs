@@ -120,9 +120,10 @@ namespace ClientCertChk
                 }
                 catch (Exception ex)
                 {
-                    // An open failure is only logged, and the loop still runs over whatever store
-                    // now holds.
+                    // An open failure is logged and ends the run in the outer catch, so a
+                    // store that failed to open is not reported as all certificates OK.
                     w.Error(ex.Message);
+                    throw;
                 }
 
 
