@@ -84,7 +84,7 @@ namespace ClientCertChk
                 string settingStoreLocation = ValidateContent(System.Configuration.ConfigurationManager.AppSettings["storeLocation"], "q'q`q~q!q@q#q$q%q^q&q*q(q)q[q{q]q}q|q\"q:q;q?q.q,q<q>q/q+q=q_q-");
 
                 bool boolSendMail = false;
-                bool boolAlertAdmin = false;
+                bool boolAlertUser = false;
 
                 // Needed stuff
                 string stringCheck = string.Empty;
@@ -174,7 +174,7 @@ namespace ClientCertChk
                             Console.WriteLine("* ValidTo " + validTo);
                             Console.WriteLine("");
 
-                            // The outer test is the union of the two inner ones. boolAlertAdmin
+                            // The outer test is the union of the two inner ones. boolAlertUser
                             // drives the message box and boolSendMail drives the mail. Both flags
                             // are only ever set to true, so one qualifying certificate is enough
                             // to trigger each.
@@ -182,7 +182,7 @@ namespace ClientCertChk
                             {
                                 if (lngUser > lngExpiration || settingAlertUser == "1")
                                 {
-                                    boolAlertAdmin = true;
+                                    boolAlertUser = true;
                                 }
 
                                 if (lngAdmin > lngExpiration || settingAlertAdmin == "1")
@@ -214,7 +214,7 @@ namespace ClientCertChk
                     Console.WriteLine("* Admin alert is set to " + settingDaysAdmin.ToString() + " Days.");
 
                     // Send Alert already ??
-                    if (boolAlertAdmin) MessageBox.Show(stringMsgUser.ToString(), settingTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    if (boolAlertUser) MessageBox.Show(stringMsgUser.ToString(), settingTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
                     // MessageBox.Show above is modal, so when both flags are set the mail goes out
                     // only after the user clicks OK.
