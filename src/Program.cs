@@ -8,7 +8,6 @@
  * logged through LogWriter and written to the console instead of being thrown.
  */
 using System;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
@@ -87,7 +86,6 @@ namespace ClientCertChk
                 bool boolAlertUser = false;
 
                 // Needed stuff
-                string stringCheck = string.Empty;
                 string stringMsgUser = string.Empty;
 
                 // Thresholds are compared as tick counts. With SettingDaysUser = 30, lngUser is 30
@@ -166,7 +164,7 @@ namespace ClientCertChk
                         // A substring test: the full issuer distinguished name must occur
                         // somewhere in settingThumbprints. An empty issuer yields index 0 and so
                         // counts as a match.
-                        if (settingThumbprints.IndexOf(issuer).ToString() != "-1")
+                        if (settingThumbprints.IndexOf(issuer) != -1)
                         {
 
                             Console.WriteLine(i.ToString() + ". " + subject);
@@ -194,9 +192,7 @@ namespace ClientCertChk
                             // Appended for every listed certificate with a key, not only
                             // near-expiry ones, so an alert lists all of them. Each entry reads
                             // T1"subject"T2(d/m/yyyy) T3, T4 and ends with a newline.
-                            stringCheck = stringMsgUser.ToString() + settingT1 + '"' + subject + '"' + settingT2 + "(" + dtExpiration.Day.ToString() + "/" + dtExpiration.Month.ToString() + "/" + dtExpiration.Year.ToString() + ") " + settingT3 + ", " + settingT4 + '\n';
-
-                            stringMsgUser = stringCheck;
+                            stringMsgUser += settingT1 + '"' + subject + '"' + settingT2 + "(" + dtExpiration.Day.ToString() + "/" + dtExpiration.Month.ToString() + "/" + dtExpiration.Year.ToString() + ") " + settingT3 + ", " + settingT4 + '\n';
 
                             w.Info(stringMsgUser);
                         }
@@ -210,15 +206,15 @@ namespace ClientCertChk
                 if (stringMsgUser.Length != 0)
                 {
                     Console.WriteLine("\nAlerts Conditions :");
-                    Console.WriteLine("* User  alert is set to " + settingDaysUser.ToString() + " Days.");
-                    Console.WriteLine("* Admin alert is set to " + settingDaysAdmin.ToString() + " Days.");
+                    Console.WriteLine("* User  alert is set to " + settingDaysUser + " Days.");
+                    Console.WriteLine("* Admin alert is set to " + settingDaysAdmin + " Days.");
 
                     // Send Alert already ??
-                    if (boolAlertUser) MessageBox.Show(stringMsgUser.ToString(), settingTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    if (boolAlertUser) MessageBox.Show(stringMsgUser, settingTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
                     // MessageBox.Show above is modal, so when both flags are set the mail goes out
                     // only after the user clicks OK.
-                    if (boolSendMail) SendMail(settingMailTo, settingMailFrom, "ClientCertChk - Expiration Notice !", stringMsgUser.ToString(), settingMailServer);
+                    if (boolSendMail) SendMail(settingMailTo, settingMailFrom, "ClientCertChk - Expiration Notice !", stringMsgUser, settingMailServer);
 
                 }
                 else
@@ -289,19 +285,19 @@ namespace ClientCertChk
             }
             else if (interval == DateInterval.Day)
             {
-                return dt.AddDays((double)val);
+                return dt.AddDays(val);
             }
             else if (interval == DateInterval.Hour)
             {
-                return dt.AddHours((double)val);
+                return dt.AddHours(val);
             }
             else if (interval == DateInterval.Minute)
             {
-                return dt.AddMinutes((double)val);
+                return dt.AddMinutes(val);
             }
             else if (interval == DateInterval.Second)
             {
-                return dt.AddSeconds((double)val);
+                return dt.AddSeconds(val);
             }
             else if (interval == DateInterval.Quarter)
             {
