@@ -141,8 +141,9 @@ namespace ClientCertChk.Tests
             Assert.DoesNotContain("CN=stranger", console);
             Assert.DoesNotContain("CN=nokey", console);
             Assert.EndsWith("ClientCertChk :: End.", console.Trim());
+            string log = Log();
             foreach (string cn in new[] { "near", "far", "stranger", "nokey" })
-                Assert.Contains("CN=" + cn + " Valid To: ", Log());
+                Assert.Contains("CN=" + cn + " Valid To: ", log);
         }
 
         [Fact]
